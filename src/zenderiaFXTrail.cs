@@ -1008,7 +1008,7 @@ namespace weltador
                 return false;
             }
 
-            pkt.elapsed = m_elapsed_time;
+            pkt.elapsed = frame;
 
             // The spline control points are the two newest real points. Complement points in
             // between are skipped so interpolation always runs through emitted samples.
@@ -1139,9 +1139,14 @@ namespace weltador
 
                 float		work = d * a + ratio_offset;
 
-                // Elapsed is spread evenly between the two real points, so the list stays ordered
-                // by age.
-                spl_div.elapsed = (spl_end.elapsed - spl_mid.elapsed) * (d * b) + spl_mid.elapsed;
+                // Elapsed is spread evenly between the two real points the new one lies between,
+                // so the list stays ordered by age.
+                if(ratio_offset == 0) {
+                    spl_div.elapsed = (spl_mid.elapsed - spl_begin.elapsed) * (d * b) + spl_begin.elapsed;
+                }
+                else {
+                    spl_div.elapsed = (spl_end.elapsed - spl_mid.elapsed) * (d * b) + spl_mid.elapsed;
+                }
 
                 zenderiaUtil.CalcSpline(
                     out spl_div.pos,
