@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using weltador;
 using Xunit;
@@ -69,19 +68,13 @@ namespace weltador.Tests
         [Fact]
         public void BinaryFromResourcesWhenNoDelegateHasIt()
         {
-            string dir = Directory.GetCurrentDirectory();
-            string tmp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(Path.Combine(tmp, "Resources", "eelBinary"));
-            File.WriteAllBytes(Path.Combine(tmp, "Resources", "eelBinary", "moving.bytes"), MovingTrail());
-            Directory.SetCurrentDirectory(tmp);
-            try
+            WithResources(() =>
             {
                 zenderiaFX fx = zenderiaFXManager.Create("eelBinary/moving");
                 Step(60);
                 Assert.True(fx.IsEnd());
                 Assert.NotNull(fx.GetPlugs());
-            }
-            finally { Directory.SetCurrentDirectory(dir); }
+            }, ("eelBinary/moving.bytes", MovingTrail()));
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace weltador.Tests
             zenderiaFXManager.MasterColor = new Color(1, 1, 1, 1);
             zenderiaFXManager.TargetCamera = null;
             zenderiaFXManager.FxList = new List<zenderiaFX>();
+            zenderiaFXManager.FxNum = 0;
             zenderiaFXManager.MaterialCache = new zenderiaFXMaterialCache();
             zenderiaFXManager.EnableMaterialCache = true;
             zenderiaFXManager.EnableCheckTimestamp = true;
@@ -94,6 +95,23 @@ namespace weltador.Tests
                 if (!verts[i].Equals(verts[i + 1]) || !verts[i].Equals(verts[i + 2]) || !verts[i].Equals(verts[i + 3])) n++;
             }
             return n;
+        }
+
+        /// <summary>Runs the action in a working directory whose Resources folder holds the files.</summary>
+        protected static void WithResources(Action action, params (string name, byte[] bytes)[] files)
+        {
+            string dir = Directory.GetCurrentDirectory();
+            string tmp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            foreach (var file in files)
+            {
+                string path = Path.Combine(tmp, "Resources", file.name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, file.bytes);
+            }
+            Directory.CreateDirectory(tmp);
+            Directory.SetCurrentDirectory(tmp);
+            try { action(); }
+            finally { Directory.SetCurrentDirectory(dir); Directory.Delete(tmp, true); }
         }
 
         /// <summary>Everything the code logs while the action runs.</summary>
