@@ -23,7 +23,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public int layer { get; set; }
 
-        public bool activeSelf { get { return m_active; } }
         internal bool activeInHierarchy
         {
             get { return m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
