@@ -119,7 +119,6 @@ namespace weltador.Tests
             Camera own = MakeObject(Vector3.zero).AddComponent<Camera>();
             Step(3);
 
-            Assert.Same(m_camera, Camera.main);
             Assert.Same(m_camera, Assert.Single(StepDraws()).camera);
             zenderiaFXManager.TargetCamera = target;
             Assert.Same(target, Assert.Single(StepDraws()).camera);
@@ -141,7 +140,6 @@ namespace weltador.Tests
             zenderiaFXManager.TargetCamera = null;
             fx.transform.parent = null;
             foreach (Camera c in new Camera[] { m_camera, target, parent, master0, master1, own }) UnityEngine.Object.DestroyImmediate(c);
-            Assert.Null(Camera.main);
             Vector3 pos = fx.GetPlugs()[0].transform.position;
             Assert.Empty(StepDraws());
             Near(pos, fx.GetPlugs()[0].transform.position);

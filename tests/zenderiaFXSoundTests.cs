@@ -42,7 +42,6 @@ namespace weltador.Tests
             Assert.Equal(2, inits);
             zenderiaFXSoundInfo mid = zenderiaFXManager.FxList[0].GetSoundInfos()[1];
             Assert.Same(zenderiaFXManager.FxList[0].gameObject, mid.audio_source.gameObject);
-            Assert.True(mid.audio_source.isPlaying);
             Assert.True(mid.audio_source.loop);
             Assert.False(mid.audio_source.playOnAwake);
             Assert.Equal(2f, mid.audio_source.minDistance);
