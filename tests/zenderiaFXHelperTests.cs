@@ -26,7 +26,6 @@ namespace weltador.Tests
         [Fact]
         public void ForcesFromPackedDataMoveAPoint()
         {
-            zenderiaSinCos.Init();
             zenderiaFXParticleForceBase speed = Force(0, 1u, 1, 2, 3);
             Assert.Equal(10f, speed.GetEndFrame());
             Near(new Vector3(4, 8, 12), Apply(speed, Vector3.zero, 4f).pos);
@@ -63,7 +62,6 @@ namespace weltador.Tests
         [Fact]
         public void SinCosTableFollowsMath()
         {
-            zenderiaSinCos.Init();
             for (float r = -7f; r < 7f; r += 0.37f)
             {
                 float sin, cos;
@@ -78,7 +76,6 @@ namespace weltador.Tests
         [Fact]
         public void RotationsAgreeBetweenQuaternionMatrixAndVector()
         {
-            zenderiaSinCos.Init();
             Vector3 v = new Vector3(0.3f, -1.2f, 2f);
             foreach (Vector3 a in new Vector3[] { new Vector3(0.4f, 1.1f, -0.7f), new Vector3(3f, 0.2f, 0f), new Vector3(0f, 2.8f, 0.1f), new Vector3(1.6f, 0f, 3f) })
             {

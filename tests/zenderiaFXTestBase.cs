@@ -46,6 +46,8 @@ namespace weltador.Tests
             zenderiaFXManager.InitSoundDelegate = null;
             zenderiaFXManager.ResourceLoadDelegate = null;
             zenderiaFXTrail.ComplementMode = 3;
+            // The rotation helpers read the sin/cos table, which an effect builds when it starts.
+            zenderiaSinCos.Init();
             zenderiaFXTestScript.Defaults();
             Graphics.drawn.Clear();
             AudioSource.played.Clear();
