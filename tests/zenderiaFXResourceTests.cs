@@ -68,7 +68,6 @@ namespace weltador.Tests
         [Fact]
         public void ObjectsTakeReplacedNamesAndRenderQueues()
         {
-            zenderiaFXTestScript.ms_names = new string[] { "obj", "FX/Add", "tex" };
             zenderiaFXTrail trail = PlayTrail();
             zenderiaFX fx = zenderiaFXManager.FxList[0];
             fx.ReplaceShaderNames = new string[] { "obj", "FX/New", "other", "FX/Other" };

@@ -166,10 +166,10 @@ namespace weltador.Tests
         }
 
         /// <summary>Stamp, frames, flags, render queue, culling and extend flags.</summary>
-        public zenderiaFXTestData Header(float end_frame, bool loop = false, float loop_top = 0, float loop_last = 0, uint stamp = 1, bool plug_end_wait = false, int render_queue = 3000, float cull_radius = 100f)
+        public zenderiaFXTestData Header(float end_frame, bool loop = false, float loop_top = 0, float loop_last = 0, uint stamp = 1, float cull_radius = 100f)
         {
-            return U32(stamp).F32(end_frame).U8(loop ? 1 : 0).F32(loop_top, loop_last).U8(plug_end_wait ? 1 : 0)
-                .I32(render_queue).F32(0, 0, 0, cull_radius).U8(1).U8(1).U8(1);
+            return U32(stamp).F32(end_frame).U8(loop ? 1 : 0).F32(loop_top, loop_last).U8(0)
+                .I32(3000).F32(0, 0, 0, cull_radius).U8(1).U8(1).U8(1);
         }
 
         /// <summary>One object with its shader and texture names.</summary>
@@ -183,10 +183,11 @@ namespace weltador.Tests
             return I32(id).F32(ratio).U8(1).U8(0).F32(1f).Str(clip_name);
         }
 
-        /// <summary>Start of a plug; its works, objects, triggers and children follow, each counted.</summary>
-        public zenderiaFXTestData Plug(float start_ratio, float end_ratio, bool loop = false, int bb_type = 0)
+        /// <summary>Start of a plug, not looping and no billboard; its works, objects, triggers and
+        /// children follow, each counted.</summary>
+        public zenderiaFXTestData Plug(float start_ratio, float end_ratio)
         {
-            return F32(start_ratio, end_ratio).U8(loop ? 1 : 0).U8(bb_type);
+            return F32(start_ratio, end_ratio).U8(0).U8(0);
         }
 
         public zenderiaFXTestData LinearPos(float[] ratios, float[] values)
@@ -194,11 +195,12 @@ namespace weltador.Tests
             return U8(4).Floats(ratios).Floats(values).Floats();
         }
 
-        /// <summary>A trail as zenderiaFXTrail's reader reads it: white, full UVs, no scroll.</summary>
-        public zenderiaFXTestData Trail(float cycle, float life, float width, uint flags = 0, int complement = 0, float complement_param = 0)
+        /// <summary>A trail as zenderiaFXTrail's reader reads it: no flags or complement, white, full
+        /// UVs, no scroll.</summary>
+        public zenderiaFXTestData Trail(float cycle, float life, float width)
         {
-            U32(0).U8(0).U8(0).U8(complement).U8(0).U8(1).U8(1).U8(0).U8(0).U32(flags);
-            F32(cycle, life, 0.05f, 0.2f, 0.8f, complement_param, width, width);
+            U32(0).U8(0).U8(0).U8(0).U8(0).U8(1).U8(1).U8(0).U8(0).U32(0);
+            F32(cycle, life, 0.05f, 0.2f, 0.8f, 0f, width, width);
             for (int i = 0; i < 4; i++) F32(1, 1, 1, 1);
             return F32(0, 0, 1, 1).F32(0, 0);
         }
@@ -212,14 +214,11 @@ namespace weltador.Tests
     {
         public static float ms_end_frame;
         public static bool ms_loop;
-        public static float ms_loop_top_frame;
         public static float ms_loop_last_frame;
         public static bool ms_plug_end_wait;
         public static bool ms_check_binary;
         public static bool ms_extend_pos, ms_extend_rot, ms_extend_scale;
-        public static int ms_render_queue;
         public static Func<zenderiaFXPlug[]> ms_plugs;
-        public static string[] ms_names;
         public static zenderiaFXSoundInfo[] ms_sounds;
         public static int ms_is_count;
 
@@ -227,13 +226,11 @@ namespace weltador.Tests
         {
             ms_end_frame = 60f;
             ms_loop = false;
-            ms_loop_top_frame = ms_loop_last_frame = 0f;
+            ms_loop_last_frame = 0f;
             ms_plug_end_wait = false;
             ms_check_binary = false;
             ms_extend_pos = ms_extend_rot = ms_extend_scale = true;
-            ms_render_queue = 3000;
             ms_plugs = () => new zenderiaFXPlug[0];
-            ms_names = new string[] { "obj", "FX/Add", "tex" };
             ms_sounds = null;
             ms_is_count = 0;
         }
@@ -252,16 +249,15 @@ namespace weltador.Tests
             ms_is_count++;
             m_end_frame = ms_end_frame;
             m_loop = ms_loop;
-            m_loop_top_frame = ms_loop_top_frame;
             m_loop_last_frame = ms_loop_last_frame;
             m_plug_end_wait = ms_plug_end_wait;
             m_extend_pos = ms_extend_pos;
             m_extend_rot = ms_extend_rot;
             m_extend_scale = ms_extend_scale;
-            m_render_queue = ms_render_queue;
-            m_object_names = new string[] { ms_names[0] };
-            m_shader_names = new string[] { ms_names[1] };
-            m_texture_names = new string[] { ms_names[2] };
+            m_render_queue = 3000;
+            m_object_names = new string[] { "obj" };
+            m_shader_names = new string[] { "FX/Add" };
+            m_texture_names = new string[] { "tex" };
             m_sound_infos = ms_sounds;
             m_plugs = ms_plugs();
             m_play_end = false;
