@@ -1249,7 +1249,7 @@ namespace weltador
                 }
             }
             
-            return m_trail_list.Count > 0;
+            return m_trail_list.Count > 1;
         }
         
         override public void Draw(Camera camera)

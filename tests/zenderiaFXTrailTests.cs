@@ -32,8 +32,9 @@ namespace weltador.Tests
             zenderiaFXPlug plug = MovingPlug(trail, 0.5f);
             Play(plug);
 
+            // Under two points nothing draws.
             Assert.Empty(StepDraws());
-            Assert.Equal(0, DrawnQuads(Assert.Single(StepDraws()).vertices));
+            Assert.Empty(StepDraws());
             Step(1);
             Assert.Equal(1, DrawnQuads(Assert.Single(StepDraws()).vertices));
             Step(7);
@@ -51,7 +52,11 @@ namespace weltador.Tests
             // The plug stops after frame 20; its last point goes at frame 30.
             Step(12);
             Assert.Equal(2, DrawnQuads(Assert.Single(StepDraws()).vertices));
-            Step(4);
+            Step(1);
+            Assert.Equal(1, DrawnQuads(Assert.Single(StepDraws()).vertices));
+            Assert.Empty(StepDraws());
+            Assert.True(trail.IsActive());
+            Step(1);
             Assert.Empty(StepDraws());
             Assert.False(trail.IsActive());
             Step(9);
