@@ -1192,8 +1192,8 @@ namespace weltador
             
             // Capacity estimate: points alive at once = life / cycle, at least 2, times the points
             // each emit can add, with 50% headroom. For example, life 1, cycle 0.1 and DIV_NUM 3
-            // give 10 * 4 * 1.5 = 60.
-            float		div_ave = m_param.life / m_param.cycle;
+            // give 10 * 4 * 1.5 = 60. A zero or negative cycle emits nothing and keeps the minimum.
+            float		div_ave = m_param.cycle > 0 ? m_param.life / m_param.cycle : 2;
             
             if(div_ave < 2) {
                 div_ave = 2;

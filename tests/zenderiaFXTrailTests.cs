@@ -66,6 +66,16 @@ namespace weltador.Tests
         }
 
         [Fact]
+        public void ZeroCycleEmitsNothing()
+        {
+            zenderiaFXTrail trail = new zenderiaFXTrail(0, 0, 0, 0, 0f, 10f, 0f, 1f, 0.5f, 0, 0, 0f);
+            Play(MovingPlug(trail));
+            Step(5);
+            Assert.Empty(StepDraws());
+            Assert.False(trail.IsActive());
+        }
+
+        [Fact]
         public void StripTakesItsWidthsColoursAndScrolledUVsFromThePointsAges()
         {
             // CENTER and BILLBOARD, width 1 to 0.2, red, green at 0.25, blue at 0.75, clear white at
