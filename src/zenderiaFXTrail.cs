@@ -410,6 +410,10 @@ namespace weltador
                 plug_color = m_p2child_plug.color;
                 sample = m_p2child_work.sample;
                 vert_idx = sample.m_child_pi;
+                // Another child may have grown the sample's buffers since this one copied them.
+                m_verts = sample.m_verts;
+                m_uvs = sample.m_uvs;
+                m_colors = sample.m_colors;
                 max_poly_idx = sample.m_max_poly_idx;
             }
             

@@ -113,6 +113,14 @@ namespace weltador.Tests
         }
     }
 
+    /// <summary>A particle class that counts no particles: its child samples start with no room.</summary>
+    public class zenderiaFXTestParticleNoRoom : zenderiaFXTestParticle
+    {
+        public zenderiaFXTestParticleNoRoom(params object[] child_objects) : base(0, child_objects) {}
+
+        protected override uint GetMaxPtclNum() { return 0; }
+    }
+
     public class zenderiaFXParticleTests : zenderiaFXTestBase
     {
         static void Play(zenderiaFXObject obj, float end_ratio = 1f)
@@ -203,6 +211,33 @@ namespace weltador.Tests
                 zenderiaFXManager.DeleteAll();
             }
             Assert.Equal(new List<int> { 1, 0 }, counts);
+        }
+
+        [Fact]
+        public void ChildTrailsThatGrowTheSharedSampleDrawAsTheyDoWithRoom()
+        {
+            var runs = new List<List<Vector3[]>>();
+            foreach (bool room in new bool[] { true, false })
+            {
+                zenderiaFXTrail sample = new zenderiaFXTrail(0, 0, 0, 0, 1f, 16f, 0f, 1f, 0.2f, 0, 0, 0f);
+                var param = new zenderiaFXParticle2ChildParam(0u, 0f, 1f, 0f);
+                Play(room ? new zenderiaFXTestParticle(0, param, sample) : new zenderiaFXTestParticleNoRoom(param, sample));
+                var frames = new List<Vector3[]>();
+                for (int f = 0; f < 30; f++)
+                {
+                    // Each frame's strip: the vertices up to the last one written.
+                    foreach (DrawnMesh draw in StepDraws())
+                    {
+                        if (draw.mesh != sample.m_mesh) continue;
+                        int n = draw.vertices.Length;
+                        while (n > 0 && draw.vertices[n - 1].Equals(Vector3.zero)) n--;
+                        frames.Add(draw.vertices[..n]);
+                    }
+                }
+                runs.Add(frames);
+                zenderiaFXManager.DeleteAll();
+            }
+            Assert.Equal(runs[0], runs[1]);
         }
     }
 }
