@@ -439,7 +439,7 @@ public abstract class zenderiaFX : MonoBehaviour
         }
         
         // 回転。
-        if( m_extend_rot )
+        if( !m_extend_rot )
         {
             m_init_rot = _transform.rotation;
         }

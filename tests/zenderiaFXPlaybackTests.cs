@@ -218,6 +218,19 @@ namespace weltador.Tests
             // Scale kept: its world scale stays 1, its offset unscaled.
             Near(new Vector3(1, 1, 1), results[3].transform.lossyScale, 0.02f);
             Near(new Vector3(5, 0, -1), results[3].transform.position, 0.02f);
+
+            // Rotation kept from a parent turned before the start: the turn it started with stays.
+            zenderiaFXTestScript.ms_extend_rot = false;
+            zenderiaFXTestScript.ms_extend_scale = true;
+            GameObject turned = MakeObject(Vector3.zero);
+            turned.transform.rotation = turn;
+            zenderiaFX kept = zenderiaFXManager.Create("zenderiaFXTestScript");
+            kept.transform.parent = turned.transform;
+            kept.transform.localRotation = Quaternion.identity;
+            Step(1);
+            turned.transform.rotation = Quaternion.identity;
+            Step(1);
+            Near(turn * new Vector3(0, 0, 1), kept.transform.forward);
         }
     }
 }
