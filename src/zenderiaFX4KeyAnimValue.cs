@@ -337,10 +337,7 @@ namespace weltador
 							}
 						} else {
 							for (int i = 0; i < param.value_num; i++) {
-								// This branch adds the scaled key to the key instead of
-								// multiplying it as the other ratio paths do, so results differ in
-								// range.
-								out_[o++] = d[i<<1] + d[i<<1] * (1f - rand_gen.GetFloat(d[(i<<1) + 1]));
+								out_[o++] = d[i<<1] * (1f - rand_gen.GetFloat(d[(i<<1) + 1]));
 							}
 						}
 					} else {
