@@ -329,7 +329,8 @@ namespace weltador
                 }
             }
             string key;
-            if (EnableMaterialCache && MaterialCache != null)
+            // A material with an explicit texture is the caller's own and is not cached.
+            if (EnableMaterialCache && MaterialCache != null && texture == null)
             {
                 // Key format is "shader:texture:queue", e.g. "FX/Add:spark:3000"; a null texture
                 // name gives an empty middle part.
@@ -350,8 +351,7 @@ namespace weltador
                 key = "";
             }
             material = new Material(GetShader(shader_name));
-            // An explicit texture overrides texture_name, but the cache key is still built from
-            // texture_name alone, so materials that differ only in this texture share one key.
+            // An explicit texture overrides texture_name.
             if (texture == null)
             {
                 material.mainTexture = GetTexture(texture_name);
@@ -365,7 +365,7 @@ namespace weltador
             {
                 material.renderQueue = redner_queue;
             }
-            if (EnableMaterialCache && MaterialCache != null)
+            if (EnableMaterialCache && MaterialCache != null && texture == null)
             {
                 // A new entry starts with ref_count 1, which counts this caller's reference.
                 MaterialCache.Add(ref key, material);

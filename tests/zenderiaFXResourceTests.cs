@@ -55,6 +55,10 @@ namespace weltador.Tests
             Step(1);
             Assert.False(a);
             Assert.NotSame(a, zenderiaFXManager.GetMaterial("FX/Add", "tex", 3000));
+            // A texture handed over, as deferred loading does, is drawn even when the name is shared.
+            Texture first = new Texture { name = "first" }, second = new Texture { name = "second" };
+            Assert.Same(first, zenderiaFXManager.GetMaterial("FX/Add", "tex", first, 3000).mainTexture);
+            Assert.Same(second, zenderiaFXManager.GetMaterial("FX/Add", "tex", second, 3000).mainTexture);
 
             // A delegate's material and any material without the cache are the caller's own.
             Material own = new Material(Shader.Find("FX/Own"));
