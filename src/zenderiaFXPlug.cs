@@ -251,7 +251,7 @@ public class zenderiaFXPlug
         case BBYPE.LOOK_AT_CAMERA:
         {
             var bb_rot = new Quaternion();
-            bb_rot.SetLookRotation((transform.position - zenderiaFXObject._cam_pos).normalized, zenderiaFXObject._cam_up);
+            bb_rot.SetLookRotation((zenderiaFXObject._cam_pos - transform.position).normalized, zenderiaFXObject._cam_up);
             if(m_work_rot.w == 1.0f) {
                 transform.rotation = bb_rot;
             }

@@ -85,7 +85,7 @@ namespace weltador.Tests
             // Facing back along the camera's view, and toward the camera from where it stands.
             Near(new Vector3(0, 0, -1), normal.transform.forward);
             Near(new Vector3(-1, 0, 0), turned.transform.forward, 0.02f);
-            Near(new Vector3(3, 0, 10).normalized, look.transform.forward);
+            Near(new Vector3(-3, 0, -10).normalized, look.transform.forward);
             // No motion seen yet: the forward stays.
             Near(new Vector3(0, 0, 1), move.transform.forward);
             Step(1);
