@@ -73,7 +73,7 @@ namespace weltador
 		{
 			// Setting last just below the loop start lets a sound placed exactly at
 			// loop_start_rate fire on the next Update.
-			m_last_raito = loop_start_rate - float.Epsilon;
+			m_last_raito = System.MathF.BitDecrement(loop_start_rate);
 		}
 		
 		private void Play(zenderiaFXSoundInfo info, zenderiaFXPlug plug)

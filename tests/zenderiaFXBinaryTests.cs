@@ -9,10 +9,10 @@ namespace weltador.Tests
     {
         // A 60 frame effect: one plug moving from (-2, 0, 0) to (2, 0, 0), a trail on it, and a
         // sound at half its span.
-        static byte[] MovingTrail(bool loop = false, uint stamp = 1)
+        static byte[] MovingTrail(bool loop = false, uint stamp = 1, float loop_top = 0f)
         {
             return new zenderiaFXTestData()
-                .Header(60f, loop, 0f, 60f, stamp)
+                .Header(60f, loop, loop_top, 60f, stamp)
                 .Names("trail", "FX/Add", "fx_trail")
                 .U32(1).Sound2D(7, 0.5f, "se_whoosh")
                 .U32(1).Plug(0f, 1f)
@@ -63,6 +63,14 @@ namespace weltador.Tests
             Assert.False(fx.IsEnd());
             Near(30f, fx.GetCurFrame());
             Assert.Equal(3, played);
+
+            // Looping back to frame 30, where the sound is, plays it after each wrap.
+            zenderiaFXManager.DeleteAll();
+            ServeBinary("moving", MovingTrail(loop: true, loop_top: 30f));
+            played = 0;
+            fx = zenderiaFXManager.Create("moving");
+            Step(150);
+            Assert.Equal(4, played);
         }
 
         [Fact]
