@@ -141,7 +141,7 @@ public class zenderiaUtil
 		else
 		{
             // theta = PI 。
-		    temp = 2.0f;
+		    temp = Mathf.Sqrt( 2.0f - cos_z - cos_z );
 		    q.z = temp*0.5f;
 		    temp = 0.5f / temp;
 		    q.w = (sin_z + sin_z) * temp;

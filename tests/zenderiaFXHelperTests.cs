@@ -104,6 +104,14 @@ namespace weltador.Tests
             new zenderiaMatrix3x3(0.3f, 0.2f, 0.1f).GetRotate(out both, ref mid);
             turn.GetRotate(out direct, ref v);
             Near(both, direct);
+            // A turn about Z alone, either side of the half turn.
+            foreach (float z in new float[] { 0.7f, 2.5f, -2.8f })
+            {
+                Quaternion qz, qzxy;
+                zenderiaUtil.QuaternionZ(out qz, z);
+                zenderiaUtil.QuaternionZXY(out qzxy, z, 0f, 0f);
+                Near(qzxy * v, qz * v, 0.01f);
+            }
         }
 
         [Fact]
