@@ -342,7 +342,7 @@ namespace weltador
 						}
 					} else {
 						// With shared random the single spread follows the value_num base values.
-						float r = d[(int)param.value_num];
+						float r = d[param.value_num];
 						if (0 == param.rand_ratio) {
 							r = rand_gen.GetFloatSymmetry(r);
 							for (int i = 0; i < param.value_num; i++) {

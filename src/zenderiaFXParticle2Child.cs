@@ -27,13 +27,13 @@ public class zenderiaFXParticle2ChildParam {
 	/// packed data must match this order.
 	/// </summary>
 	public zenderiaFXParticle2ChildParam(zenderiaMemReader r) {
-		flags = (uint)r.popUInt();
-		rot.x = (float)r.popFloat();
-		rot.y = (float)r.popFloat();
-		rot.z = (float)r.popFloat();
-		start = (float)r.popFloat();
-		end   = (float)r.popFloat();
-		frame = (float)r.popFloat();
+		flags = r.popUInt();
+		rot.x = r.popFloat();
+		rot.y = r.popFloat();
+		rot.z = r.popFloat();
+		start = r.popFloat();
+		end   = r.popFloat();
+		frame = r.popFloat();
 	}
 
 	public zenderiaFXParticle2ChildParam(uint flags_, float rot_x, float rot_y, float rot_z, float start_, float end_, float frame_) {

@@ -608,7 +608,7 @@ class zenderiaFXAbsorbForce : zenderiaFXParticleForceBase {
 			ap.is_delete = true;
 		}
 		else {
-			work0 *= 1.0f / (float)UnityEngine.Mathf.Sqrt(len);
+			work0 *= 1.0f / UnityEngine.Mathf.Sqrt(len);
 
 			float t = m_work_accel * ap.frame * 0.5f;
 			float st = t * (ap.frame+1.0f);

@@ -27,7 +27,7 @@ public class zenderiaSinCos
         {
             // Slope per 1/65536 of a table step; the index wraps so entry 255 interpolates toward
             // entry 0.
-            ms_tbl1[ i ] = (float)( ( ms_tbl0[ (i+1) & (256-1) ] - ms_tbl0[ i ] ) / ( 65536.0f ) );
+            ms_tbl1[ i ] = ( ms_tbl0[ (i+1) & (256-1) ] - ms_tbl0[ i ] ) / ( 65536.0f );
         }
     }
         
