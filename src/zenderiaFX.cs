@@ -209,7 +209,7 @@ public abstract class zenderiaFX : MonoBehaviour
         }
 
         // 時間更新チェック
-        float elapsed_frame = 0f;
+        float elapsed_frame;
         if( !UseRealTime )
         {
             elapsed_frame = Time.deltaTime;

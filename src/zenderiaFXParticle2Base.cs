@@ -60,7 +60,7 @@ namespace weltador
 				m_mate = new Material(zenderiaFXManager.GetShader(m_fx.GetShaderNames()[m_res_id]));
 
 				Texture texture = null;
-				zenderiaFX.ResourceLoadWork res = null;
+				zenderiaFX.ResourceLoadWork res;
 
 				if (m_p2child_work == null) {
 					res = m_plug.GetFx().GetResourceLoadWork();
@@ -423,7 +423,6 @@ namespace weltador
 
 			p.m_p2child_plug.end = ptcl_life;
 
-			p.m_mate = m_mate;
 			p.m_mate = m_mate;
 
 			p.Init();

@@ -51,7 +51,7 @@ public struct zenderiaMatrix3x3 {
 	}
 
 	public void FromAxisRad(ref UnityEngine.Vector3 axis, float rad) {
-		UnityEngine.Quaternion q = UnityEngine.Quaternion.identity;
+		UnityEngine.Quaternion q;
 		zenderiaUtil.QuaternionInit(out q, ref axis, rad);
 		FromQuaternion(ref q);
 	}
@@ -198,8 +198,6 @@ public struct zenderiaMatrix3x3 {
 	/// </summary>
 	public void Rotate(ref zenderiaMatrix3x3 m) {
 		float t00, t01, t02;
-		float t10, t11, t12;
-		float t20, t21, t22;
 
 		t00 = m00 * m.m00 + m01 * m.m10 + m02 * m.m20;
 		t01 = m00 * m.m01 + m01 * m.m11 + m02 * m.m21;
@@ -540,7 +538,7 @@ class zenderiaFXScrewForce : zenderiaFXParticleForceBase {
 
 		float t = m_accel * ap.frame * 0.5f;
 
-		UnityEngine.Quaternion q = new UnityEngine.Quaternion();
+		UnityEngine.Quaternion q;
 		// Angle is speed*frame + accel*frame*(frame+1)/2. Example: speed 0.1, accel 0.02, frame 4
 		// gives 0.4 + 0.2 = 0.6.
 		zenderiaUtil.QuaternionInit(out q, ref m_param, m_speed*ap.frame + t*(ap.frame+1.0f));
@@ -596,7 +594,7 @@ class zenderiaFXAbsorbForce : zenderiaFXParticleForceBase {
 		}
 	}
 	public override void Apply(ApplyParam ap) {
-		UnityEngine.Vector3 work0 = new UnityEngine.Vector3(0, 0, 0);
+		UnityEngine.Vector3 work0;
 		float len;
 
 		work0 = m_param;

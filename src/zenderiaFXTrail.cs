@@ -436,7 +436,7 @@ namespace weltador
             }
             
             LinkedListNode<zenderiaFXTrailPoint>	n_next = n.Next;
-            zenderiaFXTrailPoint		pkt_last = null;
+            zenderiaFXTrailPoint		pkt_last;
             zenderiaFXTrailPoint		pkt_head = n.Value;
             
             zenderiaRectF			vt_uv = new zenderiaRectF(0, 0, 1, 1);
