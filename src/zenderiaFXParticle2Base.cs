@@ -36,12 +36,12 @@ namespace weltador
 
 		public zenderiaFXParticle2Base()
 		{
-			m_rand.SetSeed((uint)Random.Range(0.0f, (float)0xFFFFFFFF));
+			m_rand.SetSeed((uint)Random.Range(0.0f, uint.MaxValue));
 		}
 
 		public zenderiaFXParticle2Base(int res_id) : base(res_id)
 		{
-			m_rand.SetSeed((uint)Random.Range(0.0f, (float)0xFFFFFFFF));
+			m_rand.SetSeed((uint)Random.Range(0.0f, uint.MaxValue));
 		}
 
 		protected void SetTwoColors(Color color, float mode, float mag)
@@ -128,13 +128,13 @@ namespace weltador
 			m_looped = false;
 			// Reseeding on every reset and on every loop keeps repeated plays from giving the same
 			// pattern.
-			m_rand.SetSeed((uint)Random.Range(0, 0x7FFFFFFF));
+			m_rand.SetSeed((uint)Random.Range(0, int.MaxValue));
 		}
 
 		public override void OnLooped()
 		{
 			m_looped = true;
-			m_rand.SetSeed((uint)Random.Range(0, 0x7FFFFFFF));
+			m_rand.SetSeed((uint)Random.Range(0, int.MaxValue));
 			m_emit_count = 0;
 		}
 
@@ -205,10 +205,10 @@ namespace weltador
 				zenderiaFXObjectBase child_obj = child_objects[i];
 				if (child_obj != null && child_obj != zenderiaFXObjectBase.INVALID) {
 					zenderiaFXObject child_fx_obj = (zenderiaFXObject)child_obj;
-					// Flag 16 drops the child here. Any other child that is still alive moves to
-					// the root's list, so it can finish on its own after this particle frees its
-					// slot.
-					if ((child_fx_obj.m_p2child_work.param.flags & 16u) == 0) {
+					// DELETE_WITH_PARENT drops the child here. Any other child that is still alive
+					// moves to the root's list, so it can finish on its own after this particle
+					// frees its slot.
+					if ((child_fx_obj.m_p2child_work.param.flags & (uint)zenderiaFXParticle2ChildParam.FLAG.DELETE_WITH_PARENT) == 0) {
 						if (m_p2child_work != null) {
 							m_p2child_work.root.m_child_objs.AddLast(child_fx_obj);
 						} else {
@@ -351,20 +351,19 @@ namespace weltador
 						zenderiaFXParticle2ChildWork child_work = child_obj.m_p2child_work;
 						uint child_flags = child_work.param.flags;
 
-						// Flag bits: 1 inherits RGB, 2 inherits alpha, 4 inherits rotation
-						// (pre-multiplied with the child's own rotation), 8 inherits scale.
+						// An inherited rotation is pre-multiplied with the child's own rotation.
 						// Position is always inherited.
-						if ((child_flags & 2u) != 0) {
+						if ((child_flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ALPHA) != 0) {
 							plug.color.a = info.color.a;
 						}
 
-						if ((child_flags & 1u) != 0) {
+						if ((child_flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_COLOR) != 0) {
 							plug.color.r = info.color.r;
 							plug.color.g = info.color.g;
 							plug.color.b = info.color.b;
 						}
 
-						if ((child_flags & 4u) != 0) {
+						if ((child_flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_ROT) != 0) {
 							if (child_work.is_rot_identity) {
 								plug.rot = info.rot;
 							} else {
@@ -374,7 +373,7 @@ namespace weltador
 							plug.rot = child_work.rot;
 						}
 
-						if ((child_flags & 8u) != 0) {
+						if ((child_flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) {
 							plug.scale = info.scale;
 						}
 

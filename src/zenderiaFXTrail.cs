@@ -524,7 +524,7 @@ namespace weltador
                     width *= (scl.x + scl.y + scl.z) / 3;
                 }
                 else {
-                    if((m_p2child_work.param.flags & 8) != 0) {
+                    if((m_p2child_work.param.flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) {
                         Vector3	scl = m_p2child_plug.scale;
                         
                         width *= (scl.x + scl.y) / 2;
@@ -950,7 +950,7 @@ namespace weltador
                     ave_scale = (scl.x + scl.y + scl.z) / 3;
                 }
                 else {
-                    if((m_p2child_work.param.flags & 8) != 0) {
+                    if((m_p2child_work.param.flags & (uint)zenderiaFXParticle2ChildParam.FLAG.EXTEND_SCALE) != 0) {
                         Vector3	scl = m_p2child_plug.scale;
                         ave_scale = (scl.x + scl.y) / 2;
                     }
