@@ -514,7 +514,7 @@ public abstract class zenderiaFX : MonoBehaviour
             m_cull = false;
             if( CameraCulling )
             {
-                float 	grobal_scale;
+                float 	global_scale;
                 // Negative radius: a point beyond it on the outside of a plane is fully outside
                 // the view.
                 float 	cull_radius = -m_cull_radius;
@@ -523,12 +523,12 @@ public abstract class zenderiaFX : MonoBehaviour
                 if( para_scale.x != 1f || para_scale.y !=1f || para_scale.z !=1f )
                 {
                     // Non-uniform scale is approximated by the mean of the three axes.
-                    grobal_scale = ( para_scale.x + para_scale.y + para_scale.z ) * (1f/3f);
-                    cull_radius *= grobal_scale;
+                    global_scale = ( para_scale.x + para_scale.y + para_scale.z ) * (1f/3f);
+                    cull_radius *= global_scale;
                 }
                 else
                 {
-                    grobal_scale = 1f;
+                    global_scale = 1f;
                 }
                 
                 Vector3 cull_pos;
@@ -536,9 +536,9 @@ public abstract class zenderiaFX : MonoBehaviour
                     m_cull_pos.z != 0f )
                 {
                     cull_pos = m_cull_pos;
-                    if( grobal_scale != 1f )
+                    if( global_scale != 1f )
                     {
-                        cull_pos *= grobal_scale;
+                        cull_pos *= global_scale;
                     }
                     cull_pos += cur_pos;
                 }

@@ -181,8 +181,8 @@ namespace weltador
 		/// </summary>
 		/// <param name="out_">Out_.</param>
 		/// <param name="param">Parameter.</param>
-		/// <param name="raito">Raito.</param>
-		public void GetValue(out float out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+		/// <param name="ratio">Ratio.</param>
+		public void GetValue(out float out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
 		{
 			// A single key has no time axis, so the value comes straight from datas and InitParam
 			// is skipped.
@@ -210,7 +210,7 @@ namespace weltador
 			}
 			// Components must be read in order, because each GetValue call advances m_init_work
 			// through datas.
-			InitParam(param, raito, frame, null);
+			InitParam(param, ratio, frame, null);
 			out_ = GetValue(rand_gen);
 			// Shared spread is the block after all base keys, so it is read only after every
 			// component.
@@ -223,7 +223,7 @@ namespace weltador
 				}
 			}
 		}
-		public void GetValue(out Vector2 out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+		public void GetValue(out Vector2 out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
 		{
 			if (param.key_num == 1) {
 				if (param.rand == 0) {
@@ -254,7 +254,7 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, null);
+			InitParam(param, ratio, frame, null);
 			out_.x = GetValue(rand_gen);
 			out_.y = GetValue(rand_gen);
 			if (0 != m_param.rand_share) {
@@ -268,7 +268,7 @@ namespace weltador
 				}
 			}
 		}
-		public void GetValue(out Vector3 out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+		public void GetValue(out Vector3 out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
 		{
 			if (param.key_num == 1) {
 				if (param.rand == 0) {
@@ -304,7 +304,7 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, null);
+			InitParam(param, ratio, frame, null);
 			out_.x = GetValue(rand_gen);
 			out_.y = GetValue(rand_gen);
 			out_.z = GetValue(rand_gen);
@@ -320,7 +320,7 @@ namespace weltador
 				}
 			}
 		}
-		public void GetValue(float[] out_, Param param, float raito, float frame, zenderiaXorShift rand_gen)
+		public void GetValue(float[] out_, Param param, float ratio, float frame, zenderiaXorShift rand_gen)
 		{
 			int o = 0;
 			if (param.key_num == 1) {
@@ -358,7 +358,7 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, null);
+			InitParam(param, ratio, frame, null);
 			// ofs restarts at 0 to apply the shared roll to the same slots that o just filled.
 			int ofs = 0;
 			for (int i = 0; i < param.value_num; i++) {
@@ -384,7 +384,7 @@ namespace weltador
 		/// Reads pre-rolled values from wa, written by Param.InitWork. A null wa falls back to the
 		/// unrandomized keys.
 		/// </summary>
-		public void GetValue(out float out_, Param param, float raito, float frame, WorkAccess wa)
+		public void GetValue(out float out_, Param param, float ratio, float frame, WorkAccess wa)
 		{
 			if (param.key_num == 1) {
 				if ((0 == param.rand) || (null == wa)) {
@@ -394,10 +394,10 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, wa);
+			InitParam(param, ratio, frame, wa);
 			out_ = GetValue();
 		}
-		public void GetValue(out Vector2 out_, Param param, float raito, float frame, WorkAccess wa)
+		public void GetValue(out Vector2 out_, Param param, float ratio, float frame, WorkAccess wa)
 		{
 			if (param.key_num == 1) {
 				if ((0 == param.rand) || (null == wa)) {
@@ -409,11 +409,11 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, wa);
+			InitParam(param, ratio, frame, wa);
 			out_.x = GetValue();
 			out_.y = GetValue();
 		}
-		public void GetValue(out Vector3 out_, Param param, float raito, float frame, WorkAccess wa)
+		public void GetValue(out Vector3 out_, Param param, float ratio, float frame, WorkAccess wa)
 		{
 			if (param.key_num == 1) {
 				if ((0 == param.rand) || (null == wa)) {
@@ -427,12 +427,12 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, wa);
+			InitParam(param, ratio, frame, wa);
 			out_.x = GetValue();
 			out_.y = GetValue();
 			out_.z = GetValue();
 		}
-		public void GetValue(float[] out_, Param param, float raito, float frame, WorkAccess wa)
+		public void GetValue(float[] out_, Param param, float ratio, float frame, WorkAccess wa)
 		{
 			int o = 0;
 			if (param.key_num == 1) {
@@ -448,7 +448,7 @@ namespace weltador
 				}
 				return;
 			}
-			InitParam(param, raito, frame, wa);
+			InitParam(param, ratio, frame, wa);
 			for (int i = 0; i < param.value_num; i++) {
 				out_[o++] = GetValue();
 			}

@@ -51,7 +51,7 @@ namespace weltador
         /// <summary>テクスチャ取得</summary>
         public delegate Texture GetTextureFunc(string texture_name);
         /// <summary>マテリアル取得</summary>
-        public delegate Material GetMaterialFunc(string shader_name, string texture_name, int redner_queue);
+        public delegate Material GetMaterialFunc(string shader_name, string texture_name, int render_queue);
         /// <summary>SE取得</summary>
         public delegate AudioClip GetAudioClipFunc(string clip_name);
         /// <summary>サウンド再生</summary>
@@ -305,9 +305,9 @@ namespace weltador
         /// まずコールバックを呼び出し、設定されていなければもしくはマテリアルを取得できなければ
         /// 生成する
         /// </summary>
-        public static Material GetMaterial(string shader_name, string texture_name, int redner_queue)
+        public static Material GetMaterial(string shader_name, string texture_name, int render_queue)
         {
-            return GetMaterial(shader_name, texture_name, null, redner_queue);
+            return GetMaterial(shader_name, texture_name, null, render_queue);
         }
 
         /// <summary>
@@ -315,14 +315,14 @@ namespace weltador
         /// まずコールバックを呼び出し、設定されていなければもしくはマテリアルを取得できなければ
         /// 生成する
         /// </summary>
-        public static Material GetMaterial(string shader_name, string texture_name, Texture texture, int redner_queue)
+        public static Material GetMaterial(string shader_name, string texture_name, Texture texture, int render_queue)
         {
             Material material = null;
             if (GetMaterialDelegate != null)
             {
                 // A material supplied by the delegate bypasses the cache entirely and is not
                 // reference-counted here.
-                material = GetMaterialDelegate(shader_name, texture_name, redner_queue);
+                material = GetMaterialDelegate(shader_name, texture_name, render_queue);
                 if (material != null)
                 {
                     return material;
@@ -335,7 +335,7 @@ namespace weltador
                 // Key format is "shader:texture:queue", e.g. "FX/Add:spark:3000"; a null texture
                 // name gives an empty middle part.
                 ms_sb.Length = 0;
-                ms_sb.AppendFormat("{0}:{1}:{2}", shader_name, texture_name, redner_queue);
+                ms_sb.AppendFormat("{0}:{1}:{2}", shader_name, texture_name, render_queue);
                 key = ms_sb.ToString();
                 // add_ref is true, so each cache hit raises the reference count and must be
                 // matched by one MaterialCache.Release.
@@ -361,9 +361,9 @@ namespace weltador
                 material.mainTexture = texture;
             }
             // Passing -1 or less keeps the shader's own render queue.
-            if (redner_queue > -1)
+            if (render_queue > -1)
             {
-                material.renderQueue = redner_queue;
+                material.renderQueue = render_queue;
             }
             if (EnableMaterialCache && MaterialCache != null && texture == null)
             {

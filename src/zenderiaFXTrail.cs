@@ -83,7 +83,7 @@ namespace weltador
         public zenderiaFXTrail(
             int			res_id,
             int			blend_type,
-            int			rail_type,
+            int			trail_type,
             uint 		flags,
             float 		cycle,
             float 		life,
@@ -98,7 +98,7 @@ namespace weltador
             m_param = new zenderiaFXTrailParam();
             
             m_param.blend_type = blend_type;
-            m_param.trail_type = (zenderiaFXTrailParam.TRAIL)rail_type;
+            m_param.trail_type = (zenderiaFXTrailParam.TRAIL)trail_type;
             m_param.flags = flags;
             m_param.cycle = cycle;
             m_param.life = life;

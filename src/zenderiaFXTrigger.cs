@@ -22,7 +22,7 @@ namespace weltador
 	{
 		uint m_info_top;
 		uint m_info_num;
-		float m_last_raito;
+		float m_last_ratio;
 		
 		public zenderiaFXSoundTrigger(uint info_top, uint info_num)
 		{
@@ -39,18 +39,18 @@ namespace weltador
 		///<summary>初期化依頼</summary>
 		public override void Init(zenderiaFXPlug plug)
 		{
-			m_last_raito = -1.0f;
+			m_last_ratio = -1.0f;
 		}
 		///<summary>再生時刻が更新される度に呼ばれる</summary>
 		public override void Update(zenderiaFXPlug plug, float ratio)
 		{
 			// Skips repeated ratios so sounds do not retrigger when playback time has not
 			// advanced.
-			if (m_last_raito == ratio) return;//同じ
+			if (m_last_ratio == ratio) return;//同じ
 			if (ratio < 0.0f) return;//予約
 			// A ratio below the last one means playback wrapped around; resetting to -1 lets
 			// sounds at ratio 0 fire again.
-			if (m_last_raito > ratio) m_last_raito = -1.0f;// ループ発生
+			if (m_last_ratio > ratio) m_last_ratio = -1.0f;// ループ発生
 			zenderiaFXSoundInfo[] infos = plug.GetFx().GetSoundInfos();
 			if (infos == null) return;
 			uint i, ie;
@@ -61,19 +61,19 @@ namespace weltador
 				zenderiaFXSoundInfo info = infos[i];
 				// Half-open window (last, ratio] fires each sound exactly once as the ratio passes
 				// it; e.g. last 0.2, ratio 0.5 fires a sound at 0.5 but not one at 0.2.
-				if (m_last_raito < info.ratio && info.ratio <= ratio)
+				if (m_last_ratio < info.ratio && info.ratio <= ratio)
 				{
 					Play(info, plug);
 				}
 			}
-			m_last_raito = ratio;
+			m_last_ratio = ratio;
 		}
 		///<summary>リピート開始時に呼ばれる更新コールバック</summary>
 		public override void OnLooped(float loop_start_rate)
 		{
 			// Setting last just below the loop start lets a sound placed exactly at
 			// loop_start_rate fire on the next Update.
-			m_last_raito = System.MathF.BitDecrement(loop_start_rate);
+			m_last_ratio = System.MathF.BitDecrement(loop_start_rate);
 		}
 		
 		private void Play(zenderiaFXSoundInfo info, zenderiaFXPlug plug)
