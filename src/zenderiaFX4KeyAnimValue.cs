@@ -542,8 +542,8 @@ namespace weltador
 		private float GetKeyValue()
 		{
 			if (m_key_ratio == -1) {
-				int i, ofs = m_param.key_num - 1;
-				for (i = 0; i < ofs; i++) {
+				int i, last_idx = m_param.key_num - 1;
+				for (i = 0; i < last_idx; i++) {
 					// First segment whose end time is past the ratio; key times must be ascending.
 					if (m_ratio < m_key_times[i + 1]) {
 						m_key_idx0 = i;
@@ -552,9 +552,9 @@ namespace weltador
 					}
 				}
 				// Ratio at or beyond the last key time holds the last key.
-				if (i == ofs) {
+				if (i == last_idx) {
 					m_key_ratio = 0;
-					m_key_idx0 = m_key_idx1 = ofs;
+					m_key_idx0 = m_key_idx1 = last_idx;
 				} else {
 					// Local position in the segment, e.g. keys at 0 and 0.4 with ratio 0.1 gives
 					// 0.25. Equal key times divide by zero.

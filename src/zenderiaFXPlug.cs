@@ -207,15 +207,15 @@ public class zenderiaFXPlug
         // A zero-length span would divide by zero, so the ratio is pinned at 0.
         if(end != start) {
 
-            float f_nmb = end - start;
-            float f_arg = frame - start;
+            float span = end - start;
+            float offset = frame - start;
 
             // When looping, whole spans are removed so the ratio wraps. Example: start 10, end 30,
-            // frame 55 gives f_arg 45, minus 2*20 leaves 5, so the ratio is 0.25. Without looping,
+            // frame 55 gives offset 45, minus 2*20 leaves 5, so the ratio is 0.25. Without looping,
             // the ratio can fall below 0 or go above 1.
-            if(m_loop && f_arg > f_nmb)
-                f_arg -= f_nmb * ((int)(f_arg / f_nmb));
-            ratio = f_arg / f_nmb;
+            if(m_loop && offset > span)
+                offset -= span * ((int)(offset / span));
+            ratio = offset / span;
         }
         else
             ratio = 0;

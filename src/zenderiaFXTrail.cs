@@ -421,7 +421,7 @@ namespace weltador
             Vector2				br = Vector2.zero;
             // phase = elapsed / life. DEFAULT UVs map a point's age, not its position in the
             // current list, onto the texture.
-            float				inv_margin = 1 / m_param.life;
+            float				inv_life = 1 / m_param.life;
             float				min_elapsed = m_trail_list.Last.Value.elapsed;
             // The oldest point is First and the newest is Last: points are appended at the end and
             // every point ages in place. So len runs from 0 at the newest point to 1 at the
@@ -469,7 +469,7 @@ namespace weltador
             zenderiaRectF			tmp_uv = vt_uv;
             
             float				last_phase;
-            float				phase = pkt_head.elapsed * inv_margin;
+            float				phase = pkt_head.elapsed * inv_life;
             float				len = (pkt_head.elapsed - min_elapsed) * inv_len;
             bool				use_dir = (m_param.flags & (int)zenderiaFXTrailParam.FLAG.BILLBOARD) != 0;
             // Camera forward is used as the reference axis. Crossing each segment with it gives a
@@ -672,7 +672,7 @@ namespace weltador
                 pkt_last = pkt_head;
                 pkt_head = n_next.Value;
                 last_phase = phase;
-                phase = pkt_head.elapsed * inv_margin;
+                phase = pkt_head.elapsed * inv_life;
                 len = (pkt_head.elapsed - min_elapsed) * inv_len;
                 
                 // FIT stretches one copy of the texture over the trail's current span. DEFAULT
